@@ -38,7 +38,7 @@ namespace MegaServ
 			get
 			{
 				string ss = db.conn.MARC21 ? "marc21" : "rusmarc";
-				return string.Format("{0}\\xml\\{1}", Path, ss);
+				return System.IO.Path.Combine(Path, "xml", ss);
 			}
 		}
 

@@ -24,6 +24,7 @@ namespace MegaServ
 
         static void Main(string[] args)
         {
+            System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
             if (!mutexWasCreated)
             {
                 System.Console.WriteLine("Приложение уже было запущено.");

@@ -1,0 +1,1 @@
+-- The objects of the acquisition module; no job of MegaServ reads them.

@@ -1,0 +1,1 @@
+-- The altered tables of other modules; no job of MegaServ reads them.

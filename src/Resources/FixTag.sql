@@ -1,0 +1,1 @@
+-- The RUSMARC fixed field settings of the cataloguing module; no job of MegaServ reads them.

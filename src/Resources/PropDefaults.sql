@@ -1,0 +1,1 @@
+-- The default settings of the other modules; no job of MegaServ reads them.

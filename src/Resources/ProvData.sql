@@ -1,0 +1,1 @@
+-- The data of the book provision module; no job of MegaServ reads them.

@@ -1,0 +1,1 @@
+-- The educational standards of the book provision module; no job of MegaServ reads them.

@@ -1,0 +1,1 @@
+-- The objects of the book provision module; no job of MegaServ reads them.

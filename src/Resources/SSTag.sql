@@ -1,0 +1,1 @@
+-- The tag settings of the cataloguing module; no job of MegaServ reads them.

@@ -1,0 +1,1 @@
+-- The objects of the student works module; no job of MegaServ reads them.

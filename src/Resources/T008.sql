@@ -1,0 +1,1 @@
+-- The MARC21 field 008 settings of the cataloguing module; no job of MegaServ reads them.

@@ -1,0 +1,1 @@
+-- The language codes of the cataloguing module; no job of MegaServ reads them.

@@ -1,0 +1,1 @@
+-- The relator codes of the cataloguing module; no job of MegaServ reads them.

@@ -331,7 +331,7 @@ namespace MegaServ
                 lsInvColumns.Remove("DOC_ID");
                 string invColumns = lsInvColumns.ToStr(", ");
 
-                QData qdData = QData.Load("SELECT * FROM {0} ORDER BY ID", QuoteTableName(qltp["NAME"]));
+                QData qdData = QData.Load("SELECT d.* FROM DOC d JOIN {0} t ON d.DOC_ID=t.DOC_ID ORDER BY t.ID", QuoteTableName(qltp["NAME"]));
                 int cnt = qdData.Count();
                 // Reserves cnt IDs in one statement by adding cnt to the DOC_ID counter in the
                 // target database and returning the new value. Subtracting cnt gives the first

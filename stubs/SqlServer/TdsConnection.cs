@@ -44,30 +44,39 @@ namespace SqlServer
             {
                 byte[] msg = ReadMessage(out byte type);
                 w = new BinaryWriter(new MemoryStream(), Encoding.Unicode);
-                if (type == 0x12)
+                inRpc = type == 3;
+                try
                 {
-                    w.Write(PreLoginAnswer);
+                    if (type == 0x12)
+                    {
+                        w.Write(PreLoginAnswer);
+                    }
+                    else if (type == 0x10)
+                    {
+                        Login(msg);
+                    }
+                    else if (type == 6)
+                    {
+                        DoneToken(Done, Attention, 0, 0);
+                    }
+                    else if (session == null)
+                    {
+                        return;
+                    }
+                    else if (type == 1 || type == 3)
+                    {
+                        Request(msg);
+                    }
+                    else
+                    {
+                        throw new SqlError("Unsupported TDS message type " + type + ".");
+                    }
                 }
-                else if (type == 0x10)
+                catch (Exception e)
                 {
-                    Login(msg);
-                }
-                else if (type == 6)
-                {
-                    DoneToken(Done, Attention, 0, 0);
-                }
-                else if (session == null)
-                {
-                    return;
-                }
-                else if (type == 1 || type == 3)
-                {
-                    Request(type, msg);
-                }
-                else
-                {
-                    ErrorToken(new SqlError("Unsupported TDS message type " + type + ".", 50000));
-                    DoneToken(Done, Error, 0, 0);
+                    // Results sent before the error stay; the connection stays usable.
+                    ErrorToken(e);
+                    DoneToken(inRpc ? DoneProc : Done, Error, 0, 0);
                 }
                 Send();
                 if (newPacketSize > 0)
@@ -148,9 +157,8 @@ namespace SqlServer
             return Encoding.Unicode.GetString(msg, off, len * 2);
         }
 
-        private void Request(byte type, byte[] msg)
+        private void Request(byte[] msg)
         {
-            inRpc = type == 3;
             int p = 0;
             if (msg.Length >= 4)
             {
@@ -160,34 +168,18 @@ namespace SqlServer
                     p = (int)total;
                 }
             }
-            try
+            Dictionary<string, object> ps = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+            string sql = inRpc ? ReadRpc(msg, p, ps) : Encoding.Unicode.GetString(msg, p, msg.Length - p);
+            lock (engine)
             {
-                string sql;
-                Dictionary<string, object> ps = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
-                if (inRpc)
-                {
-                    sql = ReadRpc(msg, p, ps);
-                }
-                else
-                {
-                    sql = Encoding.Unicode.GetString(msg, p, msg.Length - p);
-                }
-                lock (engine)
-                {
-                    session.Execute(sql, ps, this);
-                }
-                if (inRpc)
-                {
-                    w.Write((byte)0x79);
-                    w.Write(0);
-                }
-                DoneToken(inRpc ? DoneProc : Done, 0, 0, 0);
+                session.Execute(sql, ps, this);
             }
-            catch (Exception e)
+            if (inRpc)
             {
-                ErrorToken(e);
-                DoneToken(inRpc ? DoneProc : Done, Error, 0, 0);
+                w.Write((byte)0x79);
+                w.Write(0);
             }
+            DoneToken(inRpc ? DoneProc : Done, 0, 0, 0);
         }
 
         // sp_executesql only: gives @stmt; the parameters after @params go into ps.
@@ -282,16 +274,14 @@ namespace SqlServer
 
         private static byte[] ReadBytes(byte[] m, ref int p, int lenSize)
         {
-            long len = lenSize == 2 ? BitConverter.ToUInt16(m, p) : BitConverter.ToUInt32(m, p);
+            uint len = lenSize == 2 ? BitConverter.ToUInt16(m, p) : BitConverter.ToUInt32(m, p);
             p += lenSize;
             if (len == (lenSize == 2 ? 0xFFFF : 0xFFFFFFFF))
             {
                 return null;
             }
-            byte[] data = new byte[len];
-            Array.Copy(m, p, data, 0, len);
             p += (int)len;
-            return data;
+            return m[(p - (int)len)..p];
         }
 
         private static byte[] ReadPlp(byte[] m, ref int p)
@@ -340,7 +330,7 @@ namespace SqlServer
                     w.Write((byte)0xD1);
                     for (int i = 0; i < rs.Columns.Count; i++)
                     {
-                        WriteValue(rs.Columns[i].Type, i < row.Length ? row[i] : null);
+                        WriteValue(rs.Columns[i].Type, row[i]);
                     }
                 }
                 DoneToken(inRpc ? DoneInProc : Done, More | Counted, 0xC1, rs.Rows.Count);

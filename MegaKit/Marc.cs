@@ -503,12 +503,19 @@ namespace MegaKit
             return BuildLeader(ldr, bas + pos + 1, bas) + d + FT + string.Concat(fields) + RT;
         }
 
+        // The position of the 0x1E that ends the directory of an ISO 2709 record.
+        static int DirEnd(string iso)
+        {
+            int dirEnd = iso.IndexOf(FT, Math.Min(24, iso.Length));
+            if (dirEnd < 0) throw new FormatException("Wrong MARC Format. No directory end.");
+            return dirEnd;
+        }
+
         // The fields of an ISO 2709 record (each with its 0x1E) found by separators; tags from the directory.
         static List<string> Split(string iso, out string ldr, out List<string> tagList)
         {
             ldr = iso.Length >= 24 ? iso.Substring(0, 24) : iso.PadRight(24);
-            int dirEnd = iso.IndexOf(FT, Math.Min(24, iso.Length));
-            if (dirEnd < 0) throw new FormatException("Wrong MARC Format. No directory end.");
+            int dirEnd = DirEnd(iso);
             string dir = iso.Substring(24, dirEnd - 24);
             tagList = new List<string>();
             for (int i = 0; i + 12 <= dir.Length; i += 12) tagList.Add(dir.Substring(i, 3));
@@ -532,8 +539,7 @@ namespace MegaKit
         // The DOC.ITEM text of an ISO 2709 record, read by its directory (lengths in characters).
         public static string MarcToDocItem(string iso)
         {
-            int dirEnd = iso.IndexOf(FT, Math.Min(24, iso.Length));
-            if (dirEnd < 0) throw new FormatException("Wrong MARC Format. No directory end.");
+            int dirEnd = DirEnd(iso);
             int bas = tt.ToInt(iso.Substring(12, 5), 0);
             if (bas <= 0) bas = dirEnd + 1;
             var sb = new StringBuilder(iso.Substring(0, 24));

@@ -26,7 +26,19 @@ namespace MegaKit
 
         public int CmdTimeOut { get; set; } = 30;
 
-        public bool MARC21 { get; private set; } = true;
+        private bool? marc21;
+
+        /// <summary>
+        /// True unless DBRES MarcFormat says rusmarc, and while DBRES is not there yet; read once after ResetFormat.
+        /// </summary>
+        public bool MARC21
+        {
+            get
+            {
+                if (marc21 == null) marc21 = !tt.Equ(GetString("IF OBJECT_ID(N'DBRES', N'U') IS NOT NULL SELECT TRES FROM DBRES WHERE NAME = N'MarcFormat'"), "rusmarc");
+                return marc21.Value;
+            }
+        }
 
         public void SetConnectionString(string s)
         {
@@ -50,12 +62,9 @@ namespace MegaKit
             }
         }
 
-        /// <summary>
-        /// MARC21 unless DBRES says rusmarc; also MARC21 while DBRES is not there yet.
-        /// </summary>
         public void ResetFormat()
         {
-            MARC21 = !tt.Equ(GetString("IF OBJECT_ID(N'DBRES', N'U') IS NOT NULL SELECT TRES FROM DBRES WHERE NAME = N'MarcFormat'"), "rusmarc");
+            marc21 = null;
         }
 
         private SqlCommand Command(string sql, SqlParameter[] prms)

@@ -152,3 +152,14 @@ BEGIN
         SELECT DISTINCT f.IDX_ID, @idmo FROM IDXFULL f JOIN work_res w ON w.TERM = f.TERM
 END
 GO
+-- The dictionary definitions of the database's own format, when DICT has none.
+IF NOT EXISTS (SELECT NAME FROM DICT)
+BEGIN
+    IF EXISTS (SELECT NAME FROM DBRES WHERE NAME = N'MarcFormat' AND TRES = N'rusmarc')
+        INSERT INTO DICT(NAME, TAG) VALUES(N'AUTHOR', N'700a'), (N'AUTHOR', N'701a'), (N'TITLE', N'200a'),
+            (N'SUBJECT', N'606a'), (N'PUBLISHER', N'210c'), (N'SERIES', N'225a')
+    ELSE
+        INSERT INTO DICT(NAME, TAG) VALUES(N'AUTHOR', N'100a'), (N'AUTHOR', N'700a'), (N'TITLE', N'245a'),
+            (N'SUBJECT', N'650a'), (N'PUBLISHER', N'260b'), (N'SERIES', N'490a')
+END
+GO

@@ -14,7 +14,7 @@ namespace MegaServ.Tests
 
         public MarcTests()
         {
-            db.GetDbConn = () => new db();
+            new TestDb().Use();
         }
 
         [Fact]

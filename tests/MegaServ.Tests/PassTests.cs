@@ -98,16 +98,21 @@ namespace MegaServ.Tests
         }
 
         [Fact]
-        public void SettingsFilesGoIntoPropUnlessThere()
+        public void SettingsFilesOfTheDatabaseFormatGoIntoPropUnlessThere()
         {
             var t = new TestDb();
             string dir = Directory.CreateDirectory(Path.Combine(t.App.Path, "xml", "marc21")).FullName;
             File.WriteAllText(Path.Combine(dir, "Export.xml"), "<a/>");
             File.WriteAllText(Path.Combine(dir, "Kept.xml"), "<new/>");
+            File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(t.App.Path, "xml", "rusmarc")).FullName, "B.xml"), "<b/>");
             t.Exec("INSERT INTO PROP(STAFF_ID, NAME, VAL) VALUES(0, N'Kept', N'old')");
+            string name = t.Name + "r";
+            t.App.adb.Add(new AppDataBase { Name = name, MarcFormat = "rusmarc", ConnectionString = TestDb.ConnectionString(name) });
             t.RunAll();
             Assert.Equal("<a/>", t.Str("SELECT VAL FROM PROP WHERE NAME = N'Export'"));
             Assert.Equal("old", t.Str("SELECT VAL FROM PROP WHERE NAME = N'Kept'"));
+            db.conn.SetConnectionString(TestDb.ConnectionString(name));
+            Assert.Equal(new[] { "B" }, db.conn.Query("SELECT NAME FROM PROP WHERE VAL LIKE N'<%'").ConvertAll(x => x["NAME"]));
         }
 
         [Fact]

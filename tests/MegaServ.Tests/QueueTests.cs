@@ -34,6 +34,13 @@ namespace MegaServ.Tests
             t.RunAll();
             Assert.Equal(6, t.Row($"SELECT RES FROM LTP WHERE ID = {job}").AsInt("RES"));
             Assert.Equal(3, t.Int("SELECT COUNT(*) FROM IDX WHERE DICT = N'ALL' AND CNT = 1"));
+
+            var r = new TestDb("rusmarc");
+            r.AddDoc(TestDb.Doc("am", "100  $a20190101d2019    u  y0rusy50      ca", "2001 $aЧайка", "700 1$aЧехов"));
+            r.Queue(LTP.RebuildAllDicts, name: "");
+            r.RunAll();
+            Assert.Equal(new[] { "Чехов" }, r.Use().Query("SELECT TERM FROM IDX WHERE DICT = N'AUTHOR'").ConvertAll(x => x["TERM"]));
+            Assert.Equal(0, r.Int("SELECT COUNT(*) FROM IDX WHERE TERM LIKE N'2019%'"));
         }
 
         [Fact]

@@ -533,7 +533,7 @@ namespace MegaServ
         public void SaveInvs(int docId, List<MarcTag> amt)
         {
             string Fields = GetProp("MarcFormat.ParityMarcInv", "", -1);
-            if (IsOff(Fields))
+            if (IsOff(Fields) || !IsNumber(Fields.Substring(0, 3)))
             {
                 Fields = "993,cT990t,dT090h,eT090e,fT090f,gT090w,hT876c,iT876p,jT020d,kT020e,lT990n,mCNT,nREGDATE,oINVMODE,pCUSTOM1,qCUSTOM2,rCUSTOM3,sCUSTOM4,tCUSTOM5,uINT1,vDATE1,wSOURCE,xRFID,ySHELF"; // Default
             }
@@ -725,7 +725,7 @@ namespace MegaServ
                         case "TagTag":
                             {
                                 if (!(MarcTag.IsSubtag(cmds[1]) && !MarcTag.IsControlTag(cmds[1]) && MarcTag.IsSubtag(cmds[2]) &&
-                                      !MarcTag.IsControlTag(cmds[2])))
+                                      !MarcTag.IsControlTag(cmds[2])) || cmds[1] == cmds[2])
                                 {
                                     break;
                                 }

@@ -1,5 +1,7 @@
+using System;
 using System.IO;
 using System.Text;
+using System.Threading.Tasks;
 using MegaKit;
 using Xunit;
 
@@ -47,7 +49,7 @@ namespace MegaServ.Tests
         public void DownloadedFileIsUploadedIntoAnotherDatabase()
         {
             var target = new TestDb();
-            target.Exec("INSERT INTO SIGLAS(SHORTNAME) VALUES(N'MAIN')");
+            target.Exec("INSERT INTO SIGLAS(SHORTNAME) VALUES(N'MAIN') INSERT INTO PROP(STAFF_ID, NAME, VAL) VALUES(0, N'MarcFormat.ParityMarcInv', N'cT990t,fT090f')");
             var t = new TestDb();
             int id = t.AddDoc(Book), deleted = t.AddDoc(TestDb.Doc("am", "24510$aGone").Remove(5, 1).Insert(5, "d"));
             int utf8 = t.Queue(LTP.DownloadDocs, "2,0", docs: new[] { id }), ansi = t.Queue(LTP.DownloadDocs, "1,1", docs: new[] { id, deleted });
@@ -136,12 +138,12 @@ namespace MegaServ.Tests
             int a = t.AddDoc(TestDb.Doc("am", "001a1", "24510$a  Title  $bsub", "500  $anote", "650 0$aOld one$aOld two", "7001 $aAuthor"));
             int b = t.AddDoc(TestDb.Doc("am", "24500$aOther"));
             foreach (string cmd in new[] { "SetSubTag\n245c\nby me", "Replace\n650a\nOld\nNew", "AddToBegin\n500a\n[", "AddToEnd\n500a\n]",
-                "AddSubtag\n500b\nextra", "DelSubtag\n245b", "Trim\n245a", "TagTag\n650a\n651a", "RenameTag\n500\n590", "CopyTag\n590\n591",
-                "SetBLRT\nt\n0", "Tag001", "ReplaceInd\n245\n2\n4" })
+                "AddSubtag\n500b\nextra", "DelSubtag\n245b", "Trim\n245a", "TagTag\n650a\n651a", "TagTag\n651a\n651a", "RenameTag\n500\n590",
+                "CopyTag\n590\n591", "SetBLRT\nt\n0", "Tag001", "ReplaceInd\n245\n2\n4" })
             {
                 t.Queue(LTP.GroupEdit, cmd.Replace("\n", "\r\n"), docs: new[] { a, b });
             }
-            t.RunAll();
+            Assert.True(Task.Run(() => t.RunAll()).Wait(TimeSpan.FromMinutes(1)));
             t.Exec("UPDATE DOCREF SET REFRESH = 0");
             t.Queue(LTP.GroupEdit, "DelTag\r\n700", docs: new[] { a, b });
             t.RunAll();

@@ -132,7 +132,7 @@ namespace MegaServ.Tests
         }
 
         [Fact]
-        public void GroupEditRunsEachCommandAndSavesOnlyChangedRecords()
+        public async Task GroupEditRunsEachCommandAndSavesOnlyChangedRecords()
         {
             var t = new TestDb();
             int a = t.AddDoc(TestDb.Doc("am", "001a1", "24510$a  Title  $bsub", "500  $anote", "650 0$aOld one$aOld two", "7001 $aAuthor"));
@@ -143,7 +143,7 @@ namespace MegaServ.Tests
             {
                 t.Queue(LTP.GroupEdit, cmd.Replace("\n", "\r\n"), docs: new[] { a, b });
             }
-            Assert.True(Task.Run(() => t.RunAll()).Wait(TimeSpan.FromMinutes(1)));
+            await Task.Run(() => t.RunAll()).WaitAsync(TimeSpan.FromMinutes(1));
             t.Exec("UPDATE DOCREF SET REFRESH = 0");
             t.Queue(LTP.GroupEdit, "DelTag\r\n700", docs: new[] { a, b });
             t.RunAll();

@@ -57,8 +57,8 @@ namespace MegaServ
             }
             // Adds the row to databases that already exist but have no MarcFormat entry.
             db.conn.Exec($"IF NOT EXISTS (SELECT NAME FROM DBRES WHERE NAME='MarcFormat') INSERT INTO DBRES(NAME,TRES) VALUES ('MarcFormat', {this.MarcFormat.ToSql()})");
-            db.conn.Exec($"IF NOT EXISTS (SELECT NAME FROM DBRES WHERE NAME={"'MegaServ.Version'"}) INSERT INTO DBRES(NAME,TRES) VALUES ({"'MegaServ.Version'"}, '0')");
-            string strDBVersion = db.conn.GetString($"SELECT TRES FROM DBRES WHERE NAME={"'MegaServ.Version'"}");
+            db.conn.Exec("IF NOT EXISTS (SELECT NAME FROM DBRES WHERE NAME='MegaServ.Version') INSERT INTO DBRES(NAME,TRES) VALUES ('MegaServ.Version', '0')");
+            string strDBVersion = db.conn.GetString("SELECT TRES FROM DBRES WHERE NAME='MegaServ.Version'");
             // The upgrade scripts run only when the stored version differs. The new version is
             // written only after all checked scripts succeed, so a failed upgrade is attempted
             // again on the next Run.
@@ -89,7 +89,7 @@ namespace MegaServ
                     AppData.Logout("Произошла ошибка во время инициализации!");
                     return false;
                 }
-                db.conn.Exec($"UPDATE DBRES SET TRES = {AppData.MegaServVersion.ToSql()} WHERE NAME={"'MegaServ.Version'"}");
+                db.conn.Exec($"UPDATE DBRES SET TRES = {AppData.MegaServVersion.ToSql()} WHERE NAME='MegaServ.Version'");
                 AppData.Logout("OK");
             }
 
@@ -181,7 +181,7 @@ namespace MegaServ
                         break;
 
                     case LTP.UpdateDocTable:
-                        AppData.Logout($"Таблица DOCREF: глобальное обновление");
+                        AppData.Logout("Таблица DOCREF: глобальное обновление");
                         LTProc.StartLTP(qTask);
                         new DictSupport().UpdateDocRef();
                         LTProc.DoneLTP(qTask, 0);
@@ -374,7 +374,7 @@ namespace MegaServ
                 string dbName = GetDbNameFromConnectionString();
                 // The same copy is also recorded in the target database under opcode 906, with
                 // this database's name.
-                QRow.Exec($"INSERT INTO [{dbSql}].dbo.MARCSTAT(USERNAME,OPCODE,DATESTAT,STR1,INT1,INT2,INT3) VALUES({User.ToSql()}, {906}, {DateTime.Today.ToSql()}, {dbName.ToSql()}, {cnt}, {ToInt(bDoc)}, {ToInt(bInv)})");
+                QRow.Exec($"INSERT INTO [{dbSql}].dbo.MARCSTAT(USERNAME,OPCODE,DATESTAT,STR1,INT1,INT2,INT3) VALUES({User.ToSql()}, 906, {DateTime.Today.ToSql()}, {dbName.ToSql()}, {cnt}, {ToInt(bDoc)}, {ToInt(bInv)})");
             }
             catch (Exception e)
             {

@@ -250,8 +250,8 @@ namespace MegaServ
             {
                 //Скорректируем имена ЭР для форматов CSV, DOC, RTF, XLS
                 var rows =
-                    QData.Load($"SELECT ID_MO, IDT, NAME, TYP, LINK FROM MOBJECT " +
-                    $"WHERE LINK IS NOT NULL AND LINK NOT LIKE N'%.%'");
+                    QData.Load("SELECT ID_MO, IDT, NAME, TYP, LINK FROM MOBJECT " +
+                    "WHERE LINK IS NOT NULL AND LINK NOT LIKE N'%.%'");
 
                 foreach (var row in rows)
                 {

@@ -321,10 +321,10 @@ namespace MegaServ
                 //docID = docID / 2 (0:документ не переделывать; 1:документ копировать с переделкой (new ID, Date etc))
                 bool bInv = ToBool(qltp.AsInt("DOC_ID") % 2);
                 bool bDoc = ToBool(qltp.AsInt("DOC_ID") / 2);
-                string db = qltp["TPARAM"];
+                string targetDb = qltp["TPARAM"];
                 // The database name is placed inside square brackets, so any ']' in it must be
                 // doubled.
-                string dbSql = db.Replace("]", "]]");
+                string dbSql = targetDb.Replace("]", "]]");
 
                 List<string> lsInvColumns = conn.GetTableColumns("INV");
                 lsInvColumns.Remove("INV_ID");
@@ -354,9 +354,9 @@ namespace MegaServ
                     string docData = mr.Unparse();
 
                     string cmd = $"INSERT into [{dbSql}].dbo.DOC(DOC_ID,RECTYPE,BIBLEVEL,ITEM) VALUES({docId}, {ToSql(mr.RecType)}, {ToSql(mr.BibLevel)}, @item)";
-                    int DOCID = conn.ExecWithParam(cmd, new SqlParameter("@item", docData));
+                    int inserted = conn.ExecWithParam(cmd, new SqlParameter("@item", docData));
 
-                    if (bInv && DOCID > 0)
+                    if (bInv && inserted > 0)
                     {
                         // The INV rows are copied under the newly reserved docId, while the source
                         // rows are selected by the original DOC_ID.
@@ -369,7 +369,7 @@ namespace MegaServ
                 LTProc.DoneLTP(qltp, 0);
 
                 string User = QRow.GetString($"SELECT [LOGIN] FROM STAFF WHERE ID={qltp.AsInt("STAFF_ID")}");
-                new MarcStat() { OpCode = 905, str1 = db, int1 = cnt, int2 = ToInt(bDoc), int3 = ToInt(bInv) }.Logout(User);
+                new MarcStat() { OpCode = 905, str1 = targetDb, int1 = cnt, int2 = ToInt(bDoc), int3 = ToInt(bInv) }.Logout(User);
 
                 string dbName = GetDbNameFromConnectionString();
                 // The same copy is also recorded in the target database under opcode 906, with

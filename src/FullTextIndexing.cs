@@ -58,8 +58,8 @@ namespace MegaServ
                 string path = row.AsString("LINK");
                 // No LINK means the file is held in the ITEM column. It is copied to a temp file
                 // and deleted after use.
-                bool bres = String.IsNullOrEmpty(path);
-                if (bres)
+                bool bTempFile = String.IsNullOrEmpty(path);
+                if (bTempFile)
                 {
                     path = CopyResToTempFile(row);
                     if (String.IsNullOrEmpty(path))
@@ -86,7 +86,7 @@ namespace MegaServ
                     {
                         MarkRes(idmo,0);
                         // Deleted here because continue skips the deletion at the end of the loop.
-                        if (bres) File.Delete(path);
+                        if (bTempFile) File.Delete(path);
                         continue;
                     }
 
@@ -108,7 +108,7 @@ namespace MegaServ
                     AppData.Logout($"FullTextIndexing.{path}: {ex.Message}");
                 }
 
-                if (bres) File.Delete(path);
+                if (bTempFile) File.Delete(path);
             }
 
             //Если обработка данных производилась - удаляем Ненужные записи из IDXFULL

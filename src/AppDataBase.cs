@@ -36,7 +36,6 @@ namespace MegaServ
 
         public bool Run()
         {
-            string DbPath = Path.GetTempPath();
             db.conn.SetConnectionString(ConnectionString);
             db.conn.CmdTimeOut = 7200;
             db.conn.ResetFormat();
@@ -449,7 +448,7 @@ namespace MegaServ
                                     throw new Exception("Wrong File Format. Wrong End Of Doc (1d).");
                                 }
                                 buf[i++] = (char)ch;
-                            } while (ch != (char)(0x1D));
+                            } while (ch != 0x1D);
                             sMarc = new string(buf, 0, i);
                         }
                         else

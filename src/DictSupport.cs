@@ -12,7 +12,7 @@ namespace MegaServ
     public class DictSupport
     {
         /// <summary>
-        /// Number of DOCREF rows flagged for refresh that one Run call takes.
+        /// Number of documents taken at a time: the flagged DOCREF rows of one Run call, or one page of UpdateDocRef.
         /// </summary>
         const int Portion = 1000;   //Обрабатываем записей за один подход
 
@@ -133,18 +133,18 @@ namespace MegaServ
         }
 
         /// <summary>
-        /// Refreshes every DOC row, whatever its REFRESH flag, 1000 rows at a time.
+        /// Refreshes every DOC row, whatever its REFRESH flag, Portion rows at a time.
         /// </summary>
         public void UpdateDocRef()
         {
 
-            QData  qdata = QData.Load("SELECT TOP 1000 * FROM DOC ORDER BY DOC_ID");
+            QData  qdata = QData.Load($"SELECT TOP {Portion} * FROM DOC ORDER BY DOC_ID");
             while (qdata.Count > 0)
             {
                 RefreshDocRef(qdata);
                 // The next page starts after the last DOC_ID of this page. An empty page ends the
                 // loop.
-                qdata = QData.Load($"SELECT TOP 1000 * FROM DOC WHERE DOC_ID > { qdata.Last().AsInt("DOC_ID")} ORDER BY DOC_ID");
+                qdata = QData.Load($"SELECT TOP {Portion} * FROM DOC WHERE DOC_ID > { qdata.Last().AsInt("DOC_ID")} ORDER BY DOC_ID");
 
             }
         }

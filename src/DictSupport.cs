@@ -12,7 +12,8 @@ namespace MegaServ
     public class DictSupport
     {
         /// <summary>
-        /// Number of documents taken at a time: the flagged DOCREF rows of one Run call, or one page of UpdateDocRef.
+        /// Number of documents taken at a time: the flagged DOCREF rows of one Run call, or one
+        /// page of UpdateDocRef.
         /// </summary>
         const int Portion = 1000;   //Обрабатываем записей за один подход
 
